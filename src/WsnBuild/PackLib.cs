@@ -55,7 +55,7 @@ namespace WsnBuild
                         itemCount++;
                         break;
                     case 'B':
-                        tmp.Add(BitConverter.GetBytes((byte)Convert.ToByte(args[itemCount]))[0]);
+                        tmp.Add(Convert.ToByte(args[itemCount]));
                         itemCount++;
                         break;
                     case '?':
