@@ -55,8 +55,18 @@ namespace WsnBuild
             }
 
             // Parse arguments
-            UInt16 pid = Convert.ToUInt16(opts["pid"]);
-            UInt32 pkgVer = Convert.ToUInt32(opts["version"]);
+            UInt16 pid = 0;
+            UInt32 pkgVer = 0;
+            try
+            {
+                pid = Convert.ToUInt16(opts["pid"]);
+                pkgVer = Convert.ToUInt32(opts["version"]);
+            }
+            catch
+            {
+                Console.Error.WriteLine("Error: PID or pkg version out of range");
+                Environment.Exit(1);
+            }
             string pkgDescription = opts["description"];
 
             string matchingMis = "";

@@ -210,7 +210,25 @@ namespace optparse
                                 display_help();
                                 return errorResult;
                             }
-                            result.Add(opt.dest, workArgs[0].Substring(opt.longOptionName.Length + 1));
+                            string argText = workArgs[0].Substring(opt.longOptionName.Length + 1);
+                            // Integer values are checked and hex is stored as decimal text, as for
+                            // short options.
+                            if (opt.type == optionType.integerType)
+                            {
+                                try
+                                {
+                                    if (argText.Length >= 2 && argText.Substring(0, 2).ToLower() == "0x")
+                                        argText = Convert.ToUInt32(argText.Substring(2), 16).ToString();
+                                    else
+                                        Convert.ToInt64(argText);
+                                }
+                                catch
+                                {
+                                    display_help();
+                                    return errorResult;
+                                }
+                            }
+                            result.Add(opt.dest, argText);
                             found = true;
                             break;
                         }

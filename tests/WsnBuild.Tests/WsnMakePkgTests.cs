@@ -56,6 +56,9 @@ namespace WsnBuild.Tests
             Assert.Equal(0, Run("--version=16", "--pid=4660", "--description=abc", "--mis=node.mis", "img.bin", "out.pkg").exitCode);
             byte[] expected = Hex("0000 00000001 00000004 00001234 00000002 00000004 61626300 00000003 00000003 010203 00000004 00000003 4D4953");
             Assert.Equal(expected, File.ReadAllBytes(Path.Combine(dir, "out.pkg")));
+
+            Assert.Equal(0, Run("--version=0x10", "--pid=0x1234", "--description=abc", "--mis=node.mis", "img.bin", "hex.pkg").exitCode);
+            Assert.Equal(expected, File.ReadAllBytes(Path.Combine(dir, "hex.pkg")));
         }
 
         [Fact]
