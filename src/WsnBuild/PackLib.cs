@@ -17,7 +17,7 @@ namespace WsnBuild
             int itemCount = 0;
             List<byte> result = new List<byte>();
             List<byte> tmp = new List<byte>();
-            bool littleEndian = false;
+            bool reverseBytes = false;
             int numRepeats = 0;
 
             for (loop = 0; loop < fmt.Length; loop++)
@@ -33,10 +33,10 @@ namespace WsnBuild
                         // This flag reverses each field's bytes below. On a little-endian host,
                         // BitConverter bytes reversed give big-endian output, so '>' means
                         // big-endian there.
-                        littleEndian = true;
+                        reverseBytes = true;
                         break;
                     case '<':
-                        littleEndian = false;
+                        reverseBytes = false;
                         break;
 
                     // Characters
@@ -148,7 +148,7 @@ namespace WsnBuild
                 }
 
                 // String bytes stay in text order regardless of byte order.
-                if (littleEndian && fmt[loop] != 's' && fmt[loop] != 'p')
+                if (reverseBytes && fmt[loop] != 's' && fmt[loop] != 'p')
                     tmp.Reverse();
 
                 result.AddRange(tmp);
