@@ -41,7 +41,7 @@ namespace WsnBuild
 
                     // Characters
                     case 'x':
-                        tmp.Add((byte)0);
+                        tmp.Add(0);
                         break;
                     case 'c':
                         // Only the low byte of the character is kept.
@@ -120,7 +120,7 @@ namespace WsnBuild
                             // own length and no terminator is added.
                             tmp = tmp.GetRange(0, Math.Min(numRepeats, tmp.Count));
                             while (tmp.Count < numRepeats)
-                                tmp.Add((byte)0);
+                                tmp.Add(0);
                             // Only 's' consumes and resets the count.
                             numRepeats = 0;
                         }

@@ -155,10 +155,9 @@ namespace optparse
                                     }
                                     else
                                     {
-                                        Int64 argVal;
                                         try
                                         {
-                                            argVal = Convert.ToInt64(workArgs[1]);
+                                            Convert.ToInt64(workArgs[1]);
                                         }
                                         catch
                                         {
